@@ -81,6 +81,11 @@ namespace GrowaloneServerV1
         SetModPowers = -1759953555,
     }
 
+    public enum PlayerMoving
+    {
+        FacingLeft = 1
+    }
+
     public struct ProviderData
     {
         public int growtime;

@@ -690,7 +690,7 @@ namespace GrowaloneServerV1
                 world.Map[dispX + startingPosX, 2 + startingPosY + dispY, 0].IntData[3] = 1;
                 world.Map[dispX + startingPosX, 2 + startingPosY + dispY, 0].LongData = 0;
                 world.Map[dispX + startingPosX, 4 + startingPosY + dispY, 0] = new Block(46);
-                world.Map[dispX + startingPosX, 4 + startingPosY + dispY, 0].StringData[0] = ItemData.ReturnItemName(d.Key.i1) + " + " + ItemData.ReturnItemName(d.Key.i2) + " = " + ItemData.ReturnItemName(d.Value.result);
+                world.Map[dispX + startingPosX, 4 + startingPosY + dispY, 0].StringData[0] = ItemData.ReturnItemName(d.Key.FirstIngredient) + " + " + ItemData.ReturnItemName(d.Key.SecondIngredient) + " = " + ItemData.ReturnItemName(d.Value.result);
                 world.Map[dispX + startingPosX, 3 + startingPosY + dispY, 0] = new Block(16);
                 world.Map[dispX + startingPosX, 5 + startingPosY + dispY, 0] = new Block(16);
                 world.Map[dispX + startingPosX, 7 + startingPosY + dispY, 0] = new Block(82);
