@@ -132,6 +132,7 @@ namespace GrowaloneServerV1
                 return;
             }
             int isRegistered = RegisterPlayer(ref pD, pD.usernameEntered, pD.passwordEntered, pD.passConfEntered, pD.contactIEntered);
+            string usernameEntered = pD.usernameEntered, passwordEntered = pD.passwordEntered;
             pD.usernameEntered = "";
             pD.passwordEntered = "";
             pD.passConfEntered = "";
@@ -142,8 +143,8 @@ namespace GrowaloneServerV1
                 case 1:
                     BinarySerialization p = new BinarySerialization();
                     p.AddByte(1);
-                    p.AddString(pD.usernameEntered);
-                    p.AddString(pD.passwordEntered);
+                    p.AddString(usernameEntered);
+                    p.AddString(passwordEntered);
                     byte[] bytes = p.buffer;
                     SendPacketRaw(peer, NetMessage.SetHasGrowTogetherAccount, bytes);
                     SendPacket(peer, NetMessage.ConsoleLog, "`2Created your account successfully! Relogging...");
@@ -387,7 +388,7 @@ namespace GrowaloneServerV1
                                                     SellPlayerItemForGems(26, 50, 1, "Small Lock", conn);
                                                     break;
                                                 case "MEDIUMLOCK":
-                                                    SellPlayerItemForGems(28, 100, 1, "Small Lock", conn);
+                                                    SellPlayerItemForGems(28, 100, 1, "Medium Lock", conn);
                                                     break;
                                                 case "LARGELOCK":
                                                     SellPlayerItemForGems(30, 200, 1, "Large Lock", conn);
@@ -462,7 +463,7 @@ namespace GrowaloneServerV1
                                                 var y = playerDatas[conn.RemoteUniqueIdentifier].wantsToPlaceLockAtY;
                                                 if (ItemData.GetProperty(world.Map[x, y, 0].ID, "DestOnly") || ItemData.GetProperty(world.Map[x, y, 0].ID, "LevelStarter"))
                                                 {
-                                                    world.Map[x, y, 0].StringData[1] = text;
+                                                    world.Map[x, y, 0].StringData[2] = text;
                                                 }
                                                 world.UpdateTileData(x, y);
                                             }
@@ -632,7 +633,7 @@ namespace GrowaloneServerV1
                                     }
                                     if (messageString.StartsWith("action|trash\n|itemID|") && int.TryParse(messageString.Substring("action|trash\n|itemID|".Length), out modifierID))
                                     {
-                                        if (ItemData.GetProperty(modifierID, "Infinite"))
+                                        if (ItemData.IsRemovable(modifierID))
                                         {
                                             playerDatas[conn.RemoteUniqueIdentifier].inventory.DrainItem(modifierID, -1);
 
@@ -1195,10 +1196,6 @@ namespace GrowaloneServerV1
                                     }
                                     else if (clientDataHash != "Growalone" && clientDataHash != "GrowaloneAndroid")
                                     {
-                                        if (clientDataHash != "GrowaloneAndroid")
-                                        {
-                                            playerDatas[conn.RemoteUniqueIdentifier].isUsingAndroid = true;
-                                        }
                                         SendPacket(conn2, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
                                         conn.Disconnect("Disconnected");
                                     }
@@ -1225,6 +1222,7 @@ namespace GrowaloneServerV1
                                             playerDatas[conn.RemoteUniqueIdentifier].MotherboardSerial = MotherboardSerial;
                                             playerDatas[conn.RemoteUniqueIdentifier].name = "Guest_" + requestedName;
                                             playerDatas[conn.RemoteUniqueIdentifier].isGuest = true;
+                                            playerDatas[conn.RemoteUniqueIdentifier].isUsingAndroid = clientDataHash == "GrowaloneAndroid";
                                             playerDatas[conn.RemoteUniqueIdentifier].displayName = "Guest_" + requestedName;
                                             playerDatas[conn.RemoteUniqueIdentifier].BackPackSlotsUpgraded = 8;
                                             playerDatas[conn.RemoteUniqueIdentifier].Gems = 0;
