@@ -94,10 +94,7 @@ public class JobTests
         b.Send(T.UseDoor, newDoor.x, newDoor.y);
         b.ExpectText(M.WorldSelectLoad, "add_floater|SOMENEWNAME");
     }
-}
 
-public class JobTests2
-{
     static string Str(byte[] b, ref int pos)
     {
         int len = BitConverter.ToInt16(b, pos);
