@@ -65,8 +65,6 @@ public sealed class ServerProcess : IDisposable
             }
     }
 
-    public string Output { get { lock (lines) return string.Join("\n", lines); } }
-
     public bool WaitForExit(int seconds) => process.WaitForExit(seconds * 1000);
 
     /// <summary>The RemoteUniqueIdentifier that the console's "online" lists for a player.</summary>
@@ -156,7 +154,7 @@ public sealed class Client : IDisposable
         return b;
     }
 
-    public void SendFrame(byte[] payload) => stream.Write(BitConverter.GetBytes(payload.Length).Concat(payload).ToArray());
+    void SendFrame(byte[] payload) => stream.Write(BitConverter.GetBytes(payload.Length).Concat(payload).ToArray());
 
     public void Send(NetMessage type, byte[] data) =>
         SendFrame(BitConverter.GetBytes((int)type).Concat(BitConverter.GetBytes(data.Length)).Concat(data).ToArray());
@@ -201,8 +199,6 @@ public sealed class Client : IDisposable
 
     /// <summary>True when a message that matches has arrived; it is not taken.</summary>
     public bool Has(Func<Msg, bool> match) { lock (inbox) return inbox.Any(match); }
-
-    public bool HasText(string contains) => Has(m => m.Type != NetMessage.GamePacket && m.Text.Contains(contains));
 
     public bool HasPacket(GameUpdatePacketType type) => Has(m => m.Type == NetMessage.GamePacket && m.Packet.packetType == type);
 
