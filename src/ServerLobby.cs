@@ -22,11 +22,12 @@ namespace GrowaloneServerV1
                 World world = pair.Value;
                 if (world != null)
                 {
-                    if (world.pSwitchPrevState != world.pSwitchState)
+                    bool pSwitchState = world.pSwitchState;
+                    if (world.pSwitchPrevState != pSwitchState)
                     {
-                        world.SetSwitchState(world.onOffSwitchState, world.trueFalseSwitchState, world.ninjaSwitchState, world.pSwitchState);
+                        world.SetSwitchState(world.onOffSwitchState, world.trueFalseSwitchState, world.ninjaSwitchState, pSwitchState);
                     }
-                    world.pSwitchPrevState = world.pSwitchState;
+                    world.pSwitchPrevState = pSwitchState;
                 }
 
                 if (shallWe)
