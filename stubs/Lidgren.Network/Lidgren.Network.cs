@@ -150,7 +150,6 @@ namespace Lidgren.Network
         List<NetConnection> connections = new List<NetConnection>();
         int pending;
         ConcurrentDictionary<IPEndPoint, TcpClient> discoveries = new ConcurrentDictionary<IPEndPoint, TcpClient>();
-        Random random = new Random();
 
         public NetServer(NetPeerConfiguration config)
         {
@@ -307,7 +306,7 @@ namespace Lidgren.Network
                     pending++;
                 }
                 var id = new byte[8];
-                lock (random) random.NextBytes(id);
+                Random.Shared.NextBytes(id);
                 conn = new NetConnection { RemoteUniqueIdentifier = BitConverter.ToInt64(id, 0), RemoteEndPoint = endPoint, server = this, client = client, stream = stream };
                 Enqueue(NetIncomingMessageType.StatusChanged, conn, endPoint, new byte[] { (byte)NetConnectionStatus.Connected });
                 byte[] frame;
