@@ -9,15 +9,9 @@ public class RuleTests
 {
     static RuleTests()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "content", "itemdata.txt")))
-            root = Path.GetDirectoryName(root);
-        var dir = Directory.CreateTempSubdirectory("growalone-rules").FullName;
-        Directory.CreateDirectory(Path.Combine(dir, "content"));
+        var dir = ServerProcess.NewWorkDir("growalone-rules");
         Directory.CreateDirectory(Path.Combine(dir, "worlds"));
         Directory.CreateDirectory(Path.Combine(dir, "players"));
-        foreach (var f in Directory.GetFiles(Path.Combine(root, "content")))
-            File.Copy(f, Path.Combine(dir, "content", Path.GetFileName(f)));
         Directory.SetCurrentDirectory(dir);
         ItemData.Initialize();
         Splicing.Initialize();

@@ -17,16 +17,7 @@ public sealed class ServerProcess : IDisposable
 
     public ServerProcess(string dir = null)
     {
-        Dir = dir ?? Directory.CreateTempSubdirectory("growalone").FullName;
-        if (dir == null)
-        {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "content", "itemdata.txt")))
-                root = Path.GetDirectoryName(root);
-            Directory.CreateDirectory(Path.Combine(Dir, "content"));
-            foreach (var f in Directory.GetFiles(Path.Combine(root, "content")))
-                File.Copy(f, Path.Combine(Dir, "content", Path.GetFileName(f)));
-        }
+        Dir = dir ?? NewWorkDir("growalone");
         var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "GrowaloneServerV1.dll"))
         {
             WorkingDirectory = Dir,
@@ -41,6 +32,19 @@ public sealed class ServerProcess : IDisposable
             while ((line = process.StandardOutput.ReadLine()) != null)
                 lock (lines) { lines.Add(line); Monitor.PulseAll(lines); }
         }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>A new temporary directory holding a copy of the repository's content/.</summary>
+    public static string NewWorkDir(string prefix)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "content", "itemdata.txt")))
+            root = Path.GetDirectoryName(root);
+        var dir = Directory.CreateTempSubdirectory(prefix).FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "content"));
+        foreach (var f in Directory.GetFiles(Path.Combine(root, "content")))
+            File.Copy(f, Path.Combine(dir, "content", Path.GetFileName(f)));
+        return dir;
     }
 
     public void Type(string line)
