@@ -12,7 +12,7 @@ namespace GrowaloneServerV1 {
 				return String.Empty;
 
 			//Creating MD5CryptoServiceProvider object 
-			MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+			using MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
 			//Getting bytes of original string
 			byte[] bytes = System.Text.Encoding.Default.GetBytes(TextToHash);

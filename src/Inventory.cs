@@ -76,7 +76,7 @@ namespace GrowaloneServerV1 {
 		}
 		public void AddItem(int id, int amount) {
 			if(amount < 0) {
-				DrainItem(id, amount);
+				DrainItem(id, -amount);
 				return;
 			}
 			if(amount == 0) {

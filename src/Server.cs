@@ -28,7 +28,7 @@ namespace GrowaloneServerV1
 
             config.EnableMessageType(NetIncomingMessageType.DiscoveryRequest);
 
-            config.Port = 25567;
+            config.Port = port;
             config.AutoFlushSendQueue = true;
             config.MaximumConnections = 1024;
             config.DefaultOutgoingMessageCapacity = 2048 * 1024; // 2MB
@@ -284,7 +284,7 @@ namespace GrowaloneServerV1
 
             foreach (var p in server.Connections)
             {
-                if (p.Status == NetConnectionStatus.Connected && playerDatas[p.RemoteUniqueIdentifier].currentWorld == world.Name)
+                if (p.Status == NetConnectionStatus.Connected && playerDatas.ContainsKey(p.RemoteUniqueIdentifier) && playerDatas[p.RemoteUniqueIdentifier].currentWorld == world.Name)
                 {
                     GameUpdatePacket packet = new GameUpdatePacket();
                     packet.packetType = GameUpdatePacketType.SpawnPlayer;
@@ -372,7 +372,7 @@ namespace GrowaloneServerV1
 
             foreach (var p in server.Connections)
             {
-                if (p.Status == NetConnectionStatus.Connected && playerDatas[p.RemoteUniqueIdentifier].currentWorld == name)
+                if (p.Status == NetConnectionStatus.Connected && playerDatas.ContainsKey(p.RemoteUniqueIdentifier) && playerDatas[p.RemoteUniqueIdentifier].currentWorld == name)
                 {
                     GameUpdatePacket packet = new GameUpdatePacket();
                     packet.packetType = GameUpdatePacketType.RemovePlayer;

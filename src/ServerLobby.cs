@@ -64,14 +64,15 @@ namespace GrowaloneServerV1
                 }
                 if (destination.Name != world.Name)
                 {
+                    OnExitWorld(peer, world.Name);
                     OnEnterWorld(peer, destination.Name);
                 }
             }
 
             bool foundTpDoorDest = false;
-            for (int x = 0; x < world.Width; x++)
+            for (int x = 0; x < destination.Width; x++)
             {
-                for (int y = 0; y < world.Height; y++)
+                for (int y = 0; y < destination.Height; y++)
                 {
                     if (destination.Map[x, y, 0].StringData[2] == dest)
                     {
@@ -245,6 +246,7 @@ namespace GrowaloneServerV1
                                 if (packetId == NetMessage.GameMessage)
                                 {
                                     var length = msg.ReadInt32();
+                                    if (length < 0 || length > msg.LengthBytes - 8) break;
                                     var data = msg.ReadBytes(length);
 
                                     var messageString = Encoding.ASCII.GetString(data);
@@ -477,7 +479,7 @@ namespace GrowaloneServerV1
                                             if (pD.packetForUseDoorLater == null) break;
                                             var x = pD.packetForUseDoorLater.punchedTileX;
                                             var y = pD.packetForUseDoorLater.punchedTileY;
-                                            if (x >= 0 && y >= 0 && x <= world.Width && y <= world.Height)
+                                            if (x >= 0 && y >= 0 && x < world.Width && y < world.Height)
                                             {
                                                 if (!string.IsNullOrWhiteSpace(world.Map[x, y, 0].StringData[4]) && text == world.Map[x, y, 0].StringData[4] || string.IsNullOrWhiteSpace(world.Map[x, y, 0].StringData[4]))
                                                 {
@@ -648,7 +650,7 @@ namespace GrowaloneServerV1
                                     PlayerData pd;
                                     if (messageString.StartsWith("2347923148912|2347238971444\n|text|") && playerDatas.TryGetValue(conn.RemoteUniqueIdentifier, out pd))
                                     {
-                                        var text = messageString.Substring("2347923148912|2347238971444\n|text|".Length);
+                                        var text = messageString.Substring("2347923148912|2347238971444\n|text|".Length).Replace("\n", " ");
 
                                         if (!string.IsNullOrWhiteSpace(text))
                                         {
@@ -906,6 +908,11 @@ namespace GrowaloneServerV1
                                                         SendConsoleMessage(conn, "`oUsage: `2/broadcast <your message>");
                                                         break;
                                                     }
+                                                    if (playerDatas[conn.RemoteUniqueIdentifier].Gems < 10)
+                                                    {
+                                                        SendConsoleMessage(conn, "`4You need 10 coins to broadcast.");
+                                                        break;
+                                                    }
                                                     playerDatas[conn.RemoteUniqueIdentifier].Gems -= 10;
                                                     UpdateGems(conn);
                                                     SendConsoleMessage(conn, $"`2Message sent. `oUsed 10 coins.");
@@ -950,7 +957,7 @@ namespace GrowaloneServerV1
                                                 }
                                                 else if (text.StartsWith("/nick "))
                                                 {
-                                                    playerDatas[conn.RemoteUniqueIdentifier].displayName = text.Substring("/nick ".Length);
+                                                    playerDatas[conn.RemoteUniqueIdentifier].displayName = playerDatas[conn.RemoteUniqueIdentifier].rankLevel >= 10 ? text.Substring("/nick ".Length) : text.Substring("/nick ".Length).Replace("`", "");
                                                     foreach (var p in server.Connections)
                                                     {
                                                         PlayerData pD;
@@ -1020,6 +1027,7 @@ namespace GrowaloneServerV1
                                 {
                                     var conn2 = msg.SenderConnection;
                                     var length = msg.ReadInt32();
+                                    if (length < 0 || length > msg.LengthBytes - 8) break;
                                     var data = msg.ReadBytes(length);
 
                                     var messages = Encoding.ASCII.GetString(data).Split('\n');
@@ -1311,6 +1319,7 @@ namespace GrowaloneServerV1
                                 else if (packetId == NetMessage.GamePacket)
                                 {
                                     var length = msg.ReadInt32();
+                                    if (length < 0 || length > msg.LengthBytes - 8) break;
                                     var data = msg.ReadBytes(length);
                                     GameUpdatePacket packet = GameUpdatePacket.FromBytes(data);
                                     Console.WriteLine($"Got game packet type {packet.packetType}");
@@ -1322,7 +1331,7 @@ namespace GrowaloneServerV1
                                             playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].lastMoveAt = Utils.GetTimeInMsSinceEpoch();
                                             playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].x = packet.X;
                                             playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].y = packet.Y;
-                                            playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].facesRight = (packet.nFlags & (int)PlayerMoving.FacingLeft) > 0;
+                                            playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].facesRight = (packet.nFlags & (int)PlayerMoving.FacingLeft) == 0;
                                             packet.playerID = playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].netID;
 
                                             // Invisible mods
@@ -1415,6 +1424,7 @@ namespace GrowaloneServerV1
                                 else if (packetId == NetMessage.ServerHello)
                                 {
                                     var length = msg.ReadInt32();
+                                    if (length < 0 || length > msg.LengthBytes - 8) break;
                                     var data = msg.ReadBytes(length);
                                     var helloString = Encoding.ASCII.GetString(data);
                                     Console.WriteLine("Got hello packet from " + msg.SenderEndPoint.Address + ": " + helloString);
@@ -1453,14 +1463,17 @@ namespace GrowaloneServerV1
                                 {
                                     Console.WriteLine($"Player at IP {msg.SenderEndPoint.Address} just left the game...");
 
-                                    if (playerDatas.ContainsKey(msg.SenderConnection.RemoteUniqueIdentifier) && playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].isIn)
+                                    if (playerDatas.ContainsKey(msg.SenderConnection.RemoteUniqueIdentifier))
                                     {
                                         if (playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].currentWorld != "EXIT")
                                         {
                                             OnExitWorld(msg.SenderConnection, playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].currentWorld);
                                         }
-                                        Console.WriteLine("Saving their player data...");
-                                        playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].SaveFile();
+                                        if (playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].isIn)
+                                        {
+                                            Console.WriteLine("Saving their player data...");
+                                            playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].SaveFile();
+                                        }
                                         playerDatas[msg.SenderConnection.RemoteUniqueIdentifier] = null;
                                         playerDatas.Remove(msg.SenderConnection.RemoteUniqueIdentifier);
                                     }

@@ -9,7 +9,7 @@ namespace GrowaloneXNAEdition {
 
 
 		public static void SaveMap (object array, string path) {
-			using (var stream = File.Open(path, FileMode.OpenOrCreate)) {
+			using (var stream = File.Open(path, FileMode.Create)) {
 				new BinaryFormatter { Binder = new CurrentAssemblyDeserializationBinder() }.Serialize(stream, array);
 			}
 		}

@@ -35,6 +35,9 @@ public class JobTests
         Assert.Equal("Hi!", c.ExpectText(M.ServerHello, "Hi!"));
         c.Send(M.ServerHello, "Hey there");
         Assert.Equal("Welcome!", c.ExpectText(M.ServerHello, "Welcome!"));
+        c.SendFrame(BitConverter.GetBytes((int)M.GameMessage).Concat(BitConverter.GetBytes(-1)).ToArray());
+        c.Send(M.ServerHello, "Hello");
+        c.ExpectText(M.ServerHello, "Hi!");
         using var d = new Client(1);
         Assert.Empty(d.Expect(m => true, "discovery response").Data);
         Assert.True(d.WaitClosed());
@@ -93,6 +96,11 @@ public class JobTests
         var newDoor = b.Enter("SOMENEWNAME");
         b.Send(T.UseDoor, newDoor.x, newDoor.y);
         b.ExpectText(M.WorldSelectLoad, "add_floater|SOMENEWNAME");
+
+        using (var g = server.Connect().LogonOk("gus"))
+            g.Enter("START");
+        a.ExpectPacket(T.RemovePlayer);
+        a.ExpectText(M.ConsoleLog, "`wGuest_gus`# left the world");
     }
 
     static string Str(byte[] b, ref int pos)
@@ -355,11 +363,20 @@ public class JobTests
     [Fact]
     public void J11_WrenchSignsAndDoors()
     {
-        using var server = new ServerProcess();
+        var dir = ServerProcess.NewWorkDir("growalone");
+        var small = new World { Name = "SMALL", Width = 20, Height = 20, Map = new Block[20, 20, 5], Locked = new int[20, 20] };
+        for (int x = 0; x < 20; x++)
+            for (int y = 0; y < 20; y++)
+                (small.Map[x, y, 0], small.Map[x, y, 1]) = (new Block(), new Block());
+        small.Map[3, 4, 0] = new Block(24) { StringData = new[] { "", "", "TINY", "", "" } };
+        Directory.CreateDirectory(Path.Combine(dir, "worlds"));
+        File.WriteAllBytes(Path.Combine(dir, "worlds", "world_SMALL.lvl"), small.SerializeRaw());
+        using var server = new ServerProcess(dir);
         using var c = server.Connect().LogonOk("wes");
+        using var w = server.Connect().LogonOk("wit");
         server.Rank("Guest_wes", 30);
         c.Chat("/item 46 1");
-        c.Chat("/item 22 4");
+        c.Chat("/item 22 6");
         c.Chat("/item 24 1");
         c.Enter("OTHERW");
         c.Send(T.PlaceTile, 10, 20, 22);
@@ -369,6 +386,7 @@ public class JobTests
         c.Say("action|quit_to_exit");
 
         c.Enter("DOORS");
+        w.Enter("DOORS");
         c.Send(T.PlaceTile, 11, 20, 46);
         c.Send(T.UseWrench, 11, 20, 66);
         c.ExpectText(M.GameMessage, "iname|edit_sign");
@@ -401,6 +419,21 @@ public class JobTests
         c.Send(T.UseDoor, 15, 20);
         c.ExpectText(M.ConsoleLog, "World `wOTHERW`o entered");
         c.ExpectPacket(T.SetOwnPos, p => p.X == 10 && p.Y == 20);
+        w.ExpectText(M.ConsoleLog, "`wGuest_wes`# left the world");
+
+        c.Send(T.PlaceTile, 20, 20, 22);
+        c.Send(T.UseWrench, 20, 20, 66);
+        c.Input("edit_tpdoor", "X:Y:pw::secret");
+        c.Send(T.UseDoor, 20, 20);
+        c.ExpectText(M.GameMessage, "iname|enter_tpdoor_password");
+        c.Send(T.PlaceTile, 21, 20, 22);
+        c.Send(T.UseWrench, 21, 20, 66);
+        c.Input("edit_tpdoor", "TINY:T2:t2:SMALL");
+        c.Send(T.UseDoor, 21, 20);
+        c.ExpectText(M.ConsoleLog, "World `wSMALL`o entered");
+        c.ExpectPacket(T.SetOwnPos, p => p.X == 3 && p.Y == 4);
+        c.Input("enter_tpdoor_password", "secret");
+        c.Sync();
     }
 
     [Fact]
@@ -491,7 +524,7 @@ public class JobTests
         a.Enter("START");
         b.Enter("START");
         b.Sync();
-        a.Chat("hello all");
+        a.Chat("hello\nall");
         b.ExpectText(M.GameMessage, "action|show_chat_bubble");
         b.ExpectText(M.GameMessage, "action|log\nmsg|[Guest_amy] hello all");
         a.Chat("/help");
@@ -500,15 +533,19 @@ public class JobTests
         a.ExpectText(M.ConsoleLog, "Players connected: 2");
         a.Chat("/time");
         a.ExpectText(M.ConsoleLog, "Current server time is");
-        a.Chat("/nick Zed");
-        b.ExpectText(M.GameMessage, "name|Zed");
-        a.ExpectText(M.ConsoleLog, "Changed nickname to `wZed");
+        a.Chat("/nick `6@Zed");
+        b.ExpectText(M.GameMessage, "name|6@Zed");
+        a.ExpectText(M.ConsoleLog, "Changed nickname to `w6@Zed");
         a.Chat("/nick");
         a.ExpectText(M.ConsoleLog, "Restored your old name.");
         b.ExpectText(M.GameMessage, "name|Guest_amy");
         a.Chat("/broadcast big news");
+        a.ExpectText(M.ConsoleLog, "You need 10 coins to broadcast.");
+        server.Rank("Guest_amy", 30);
+        a.Chat("/gems 20");
+        a.Chat("/broadcast big news");
         b.ExpectText(M.ConsoleLog, "** Broadcast from `wGuest_amy`5 (in `wSTART`5): `wbig news");
-        a.ExpectPacket(T.SetGems, p => p.blockPlaced == -10);
+        a.ExpectPacket(T.SetGems, p => p.blockPlaced == 10);
         a.Chat("/bc again");
         b.ExpectText(M.ConsoleLog, "`wagain");
         a.Chat("/dance");

@@ -114,6 +114,8 @@ public class RuleTests
         Assert.Empty(inv.items);
         inv.AddItem(4, 3);
         inv.AddItem(4, -1);
+        Assert.Equal(2, inv.items.Single().count);
+        inv.AddItem(4, -2);
         Assert.Equal(-1, inv.ContainsItem(4));
 
         inv.items.AddRange(new[] { new InventoryItem { item = 2, count = 1 }, new InventoryItem { item = 8, count = 2 }, new InventoryItem { item = 6, count = 0 } });

@@ -158,7 +158,7 @@ public sealed class Client : IDisposable
         return b;
     }
 
-    void SendFrame(byte[] payload) => stream.Write(BitConverter.GetBytes(payload.Length).Concat(payload).ToArray());
+    public void SendFrame(byte[] payload) => stream.Write(BitConverter.GetBytes(payload.Length).Concat(payload).ToArray());
 
     public void Send(NetMessage type, byte[] data) =>
         SendFrame(BitConverter.GetBytes((int)type).Concat(BitConverter.GetBytes(data.Length)).Concat(data).ToArray());
