@@ -85,9 +85,9 @@ namespace GrowaloneServerV1 {
 				bannedPlayer.userName = bd.GetString();
 				bannedPlayer.machineName = bd.GetString();
 				bannedPlayer.machineGuid = bd.GetString();
-				var machAddrLen = bd.GetInt();
-				bannedPlayer.MacAddrs = new string[machAddrLen];
-				for (int j = 0; j < machAddrLen; j++) {
+				var macAddrCount = bd.GetInt();
+				bannedPlayer.MacAddrs = new string[macAddrCount];
+				for (int j = 0; j < macAddrCount; j++) {
 					bannedPlayer.MacAddrs[j] = bd.GetString();
 				}
 				bannedPlayer.DiskSerial = bd.GetString();

@@ -42,20 +42,20 @@ namespace GrowaloneServerV1 {
 				Console.WriteLine("Size of this packet is too small.");
 				return null;
 			}
-			GameUpdatePacket rk = new GameUpdatePacket();
-			rk.packetType = (GameUpdatePacketType)BitConverter.ToInt32(b, 0);
-			rk.playerID = BitConverter.ToInt32(b, 4);
-			rk.playerID2 = BitConverter.ToInt32(b, 8);
-			rk.X = BitConverter.ToSingle(b, 12);
-			rk.Y = BitConverter.ToSingle(b, 16);
-			rk.pSpriteX = b[20];
-			rk.pSpriteY = b[21];
-			rk.nFlags = b[22];
-			rk.nAnimType = b[23];
-			rk.punchedTileX = BitConverter.ToInt16(b , 24);
-			rk.punchedTileY = BitConverter.ToInt16(b , 26);
-			rk.blockPlaced = BitConverter.ToInt32(b , 28);
-			return rk;
+			GameUpdatePacket packet = new GameUpdatePacket();
+			packet.packetType = (GameUpdatePacketType)BitConverter.ToInt32(b, 0);
+			packet.playerID = BitConverter.ToInt32(b, 4);
+			packet.playerID2 = BitConverter.ToInt32(b, 8);
+			packet.X = BitConverter.ToSingle(b, 12);
+			packet.Y = BitConverter.ToSingle(b, 16);
+			packet.pSpriteX = b[20];
+			packet.pSpriteY = b[21];
+			packet.nFlags = b[22];
+			packet.nAnimType = b[23];
+			packet.punchedTileX = BitConverter.ToInt16(b , 24);
+			packet.punchedTileY = BitConverter.ToInt16(b , 26);
+			packet.blockPlaced = BitConverter.ToInt32(b , 28);
+			return packet;
 		}
 
 	}

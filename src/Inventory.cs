@@ -30,7 +30,7 @@ namespace GrowaloneServerV1 {
 			bs.AddInt(items.Count);
 			for (int i = 0; i < items.Count; i++) {
 				bs.AddShort((short)items[i].item);
-				bs.AddInt((int)items[i].count);
+				bs.AddInt(items[i].count);
 			}
 			return bs.buffer;
 		}

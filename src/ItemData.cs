@@ -13,12 +13,12 @@ namespace GrowaloneServerV1 {
 		public int rarity;
 		public float strength;
 		public ProviderData provData;
-		public AnItemData(string propertiesSplitByComma,string desc, string identify, string tn, int rarity,float durability) {
-			this.properties = propertiesSplitByComma.Split(',').ToList(); this.description = desc; this.name = identify; this.rarity = rarity;this.strength = durability;
-			if(tn.Length == 0) {
+		public AnItemData(string propertiesSplitByComma,string desc, string name, string textureNames, int rarity,float strength) {
+			this.properties = propertiesSplitByComma.Split(',').ToList(); this.description = desc; this.name = name; this.rarity = rarity;this.strength = strength;
+			if(textureNames.Length == 0) {
 				this.texturenames = (new string[] { "" });
 			} else {
-				this.texturenames = tn.Split(',');
+				this.texturenames = textureNames.Split(',');
 			}
 			this.provData = default(ProviderData);
 		}
@@ -31,12 +31,12 @@ namespace GrowaloneServerV1 {
 			foreach(string itemtext in itemTexts) {
 				var itemInfo = itemtext.Split(new string[] { "\r\n" } , StringSplitOptions.RemoveEmptyEntries);
 				if(itemInfo.Length > 5) {
-					var ahh = itemInfo[5].Split('|');
-					if(ahh.Length > 1) {
-						Items[int.Parse(itemInfo[0])] = new AnItemData(itemInfo[3] , Regex.Unescape(itemInfo[2]) , itemInfo[1] , itemInfo[4] , int.Parse(ahh[0]) , float.Parse(ahh[1] , System.Globalization.CultureInfo.InvariantCulture));
+					var rarityAndStrength = itemInfo[5].Split('|');
+					if(rarityAndStrength.Length > 1) {
+						Items[int.Parse(itemInfo[0])] = new AnItemData(itemInfo[3] , Regex.Unescape(itemInfo[2]) , itemInfo[1] , itemInfo[4] , int.Parse(rarityAndStrength[0]) , float.Parse(rarityAndStrength[1] , System.Globalization.CultureInfo.InvariantCulture));
 						continue;
-					} else if(ahh.Length > 0) {
-						Items[int.Parse(itemInfo[0])] = new AnItemData(itemInfo[3] , Regex.Unescape(itemInfo[2]) , itemInfo[1] , itemInfo[4] , int.Parse(ahh[0]) , 0.5f);
+					} else if(rarityAndStrength.Length > 0) {
+						Items[int.Parse(itemInfo[0])] = new AnItemData(itemInfo[3] , Regex.Unescape(itemInfo[2]) , itemInfo[1] , itemInfo[4] , int.Parse(rarityAndStrength[0]) , 0.5f);
 					}
 				} else if (itemInfo.Length > 4) {
 					Items[int.Parse(itemInfo[0])] = new AnItemData(itemInfo[3] , Regex.Unescape(itemInfo[2]) , itemInfo[1] , itemInfo[4] , -1 , 0.5f);

@@ -50,9 +50,9 @@ namespace GrowaloneServerV1
 						suitData.SecondIdentifier = vals[1];
 						int.TryParse(vals[2], out suitData.TriggererID);
 
-						int parentVal;
-						if (int.TryParse(vals[0], out parentVal))
-							suitDatas[parentVal] = suitData;
+						int setID;
+						if (int.TryParse(vals[0], out setID))
+							suitDatas[setID] = suitData;
 					}
 				}
 			}

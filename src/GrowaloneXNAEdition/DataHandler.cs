@@ -22,15 +22,15 @@ namespace GrowaloneXNAEdition {
 			return loadedArray;
 		}
 
-		public static void SerializeData(object array, Stream stream2) {
-			using (var stream = stream2) {
+		public static void SerializeData(object array, Stream stream) {
+			using (stream) {
 				new BinaryFormatter { Binder = new CurrentAssemblyDeserializationBinder() }.Serialize(stream, array);
 			}
 		} //data into stream
 
-		public static object DeserializeData(Stream stream2) {
+		public static object DeserializeData(Stream stream) {
 			object loadedArray;
-			using (var stream = stream2) {
+			using (stream) {
 				loadedArray = new BinaryFormatter { Binder = new CurrentAssemblyDeserializationBinder() }.Deserialize(stream);
 			}
 			return loadedArray;
