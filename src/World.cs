@@ -16,12 +16,12 @@ namespace GrowaloneServerV1
 
         public int idx;
         public int WorldLockedBy;
-        public Block[,,] Map = new Block[100, 60, 5];
-        public int[,] Locked = new int[100, 60];
+        public Block[,,] Map = new Block[WORLD_WIDTH, WORLD_HEIGHT, 5];
+        public int[,] Locked = new int[WORLD_WIDTH, WORLD_HEIGHT];
         public const int WORLD_WIDTH = 100;
         public const int WORLD_HEIGHT = 60;
-        public int Width = 100;
-        public int Height = 60;
+        public int Width = WORLD_WIDTH;
+        public int Height = WORLD_HEIGHT;
         public string Name = "";
         public WeatherMachine weatherMachine;
         public WorldItem[] worldItems = new WorldItem[1024];
@@ -42,7 +42,7 @@ namespace GrowaloneServerV1
         public bool trueFalseSwitchState = false;
         public bool ninjaSwitchState = false;
 
-        public byte[,] Timeout = new byte[100, 60];
+        public byte[,] Timeout = new byte[WORLD_WIDTH, WORLD_HEIGHT];
         #endregion
         #region Serialization
         public byte[] SerializeRaw()
@@ -151,23 +151,23 @@ namespace GrowaloneServerV1
             bs.AddBool(Map[x, y, 0].facingLeft);
             bs.AddBool(Map[x, y, 0].Obscured);
 
-            byte bL = 0;
+            byte lockValue = 0;
             // A lock value of 2 is shown as unlocked to anyone who owns the area; other values are
             // cut to one byte.
             if (Locked[x, y] == 2)
             {
                 if (ownsArea)
                 {
-                    bL = 0;
+                    lockValue = 0;
                 } else
-                    bL = 2;
+                    lockValue = 2;
             }
             else
             {
-                bL = (byte)Locked[x, y];
+                lockValue = (byte)Locked[x, y];
             }
 
-            bs.AddByte((byte)bL);
+            bs.AddByte(lockValue);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace GrowaloneServerV1
                 ShouldContinue = r1.IntersectsWith(r2);
                 // The item's tile is found from its pixel position plus a quarter tile, and an
                 // item inside a solid block cannot be picked up.
-                if (Utils.IsSolid(Utils.GetSolidity(this.GetTile((int)Math.Floor((float)((double)aX + 0.25)), (int)Math.Floor((float)((double)aY + 0.25)))), onOffSwitchState, ninjaSwitchState, trueFalseSwitchState, pSwitchState))
+                if (Utils.IsSolid(Utils.GetSolidity(this.GetTile((int)Math.Floor((float)(aX + 0.25)), (int)Math.Floor((float)(aY + 0.25)))), onOffSwitchState, ninjaSwitchState, trueFalseSwitchState, pSwitchState))
                     ShouldContinue = false;
 
                 if (ShouldContinue)
@@ -492,12 +492,12 @@ namespace GrowaloneServerV1
         {
             for (int sw = sx; sw <= ex; sw++)
             {
-                int ig1 = GetTileBG(sw, y);
-                int o1 = GetTile(sw, y);
+                int background = GetTileBG(sw, y);
+                int foreground = GetTile(sw, y);
                 // Background tiles break only where no foreground tile covers them.
-                if (ItemData.GetBreakableness(ig1) && ItemData.GetBreakableness(o1) && ig1 != 0 && o1 == 0)
+                if (ItemData.GetBreakableness(background) && ItemData.GetBreakableness(foreground) && background != 0 && foreground == 0)
                 {
-                    if (!ItemData.GetProperty(ig1, "NoDrop") && random.Next(0, 10) > 5 && Locked[sw, y] == 0)
+                    if (!ItemData.GetProperty(background, "NoDrop") && random.Next(0, 10) > 5 && Locked[sw, y] == 0)
                     {
                         if (dropItems)
                         {
@@ -505,15 +505,15 @@ namespace GrowaloneServerV1
                             if (dropRate2 > 30)
                             {
                                 if (dropRate2 >= 70)
-                                    DropItem(sw * 32 + random.Next(5, 12), y * 32 + random.Next(5, 12), ig1, 1);
+                                    DropItem(sw * 32 + random.Next(5, 12), y * 32 + random.Next(5, 12), background, 1);
                                 else
-                                    DropItem(sw * 32 + random.Next(5, 12), y * 32 + random.Next(5, 12), ig1 + 1, 1);
+                                    DropItem(sw * 32 + random.Next(5, 12), y * 32 + random.Next(5, 12), background + 1, 1);
                             }
                         }                  
                     }
-                    if (ItemData.GetProperty(ig1, "Ore") && ItemData.GetProperties(ig1)[0].Split(' ')[0] == "drops")
+                    if (ItemData.GetProperty(background, "Ore") && ItemData.GetProperties(background)[0].Split(' ')[0] == "drops")
                     {
-                        int dropID = int.Parse(ItemData.GetProperties(ig1)[0].Split(' ')[1]);
+                        int dropID = int.Parse(ItemData.GetProperties(background)[0].Split(' ')[1]);
                         DropItem(sw * 32 + random.Next(5, 12), y * 32 + random.Next(5, 12), dropID, 1);
                     }
                     SetTileBG(sw, y, 0);
@@ -813,8 +813,8 @@ namespace GrowaloneServerV1
                         ret.Map[x, y, 0].Obscured = bs.GetBool();
                         ret.Locked[x, y] = bs.GetInt();
                     }
-                Int16 numItems1 = bs.GetShort();
-                for(int i = 0; i < numItems1; i++)
+                Int16 itemCount = bs.GetShort();
+                for(int i = 0; i < itemCount; i++)
                 {
                     Int16 key = bs.GetShort();
                     WorldItem value = new WorldItem()
@@ -826,7 +826,7 @@ namespace GrowaloneServerV1
                     };
                     // Item keys are used as indices without checks, so a key of 1024 or more, or a
                     // negative one, throws.
-                    ret.worldItems[(int)key] = value;
+                    ret.worldItems[key] = value;
                 }
                 if (format >= 1)
                 {
