@@ -65,7 +65,7 @@ namespace GrowaloneServerV1
                         return -1; // Wrong password
                     }
                 }
-                catch (Exception e) { playerData = defPdata;  return -3; } // Some weird obscure error happened, probably corrupted file.
+                catch (Exception) { playerData = defPdata;  return -3; } // Some weird obscure error happened, probably corrupted file.
             }
             else
             {
@@ -83,21 +83,20 @@ namespace GrowaloneServerV1
         public bool IsCorrectPass(string str)
         {
             System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex("[^A-Z0-9a-z.@_\\-]");
-            string uppered = str.ToUpper();
             return !rgx.IsMatch(str);
         }
 
 
         public void AssignUserID(out int userID)
         {
-            int userid = 40;
+            int nextUserID = 40;
             if (File.Exists("content/total_uids.txt"))
             {
-                int.TryParse(File.ReadAllText("content/total_uids.txt"), out userid);
+                int.TryParse(File.ReadAllText("content/total_uids.txt"), out nextUserID);
             }
-            userID = userid;
-            userid++;
-            File.WriteAllText("content/total_uids.txt", userid.ToString());
+            userID = nextUserID;
+            nextUserID++;
+            File.WriteAllText("content/total_uids.txt", nextUserID.ToString());
         }
 
         public int RegisterPlayer(ref PlayerData pdata, string username, string password, string confirmpass, string email)
@@ -267,20 +266,20 @@ namespace GrowaloneServerV1
                 SendConsoleMessage(peer, "`2[`w" + world.Name + "`o owned by `w" + world.WorldLockedByName + "`2]");
             }
 
-            World pW = GetPlayersWorld(peer);
+            World playersWorld = GetPlayersWorld(peer);
 
-            if (pW == null)
+            if (playersWorld == null)
             {
                 BanPlayer(peer, -1, "AntiCheat", "Cheating");
                 return;
             }
-            pW.currentPeople++;
+            playersWorld.currentPeople++;
 
-            GameUpdatePacket spposet = new GameUpdatePacket();
-            spposet.packetType = GameUpdatePacketType.SetSpawnpoint;
-            spposet.X = doorX;
-            spposet.Y = doorY;
-            SendPacketRaw(peer, NetMessage.GamePacket, spposet.GetBytes());
+            GameUpdatePacket spawnpointPacket = new GameUpdatePacket();
+            spawnpointPacket.packetType = GameUpdatePacketType.SetSpawnpoint;
+            spawnpointPacket.X = doorX;
+            spawnpointPacket.Y = doorY;
+            SendPacketRaw(peer, NetMessage.GamePacket, spawnpointPacket.GetBytes());
 
             foreach (var p in server.Connections)
             {
@@ -714,18 +713,18 @@ namespace GrowaloneServerV1
                     if (ItemData.GetProperty(world.Map[x, y, 0].ID, "Unbreakable") || ItemData.GetProperty(world.Map[x, y, 0].ID, "Bedrock")) return;
                     if (world.Map[x, y, 0].ID != 0 && OwnsArea(world, x, y, playerData.userID, playerData))
                     {
-                        int addb = world.Map[x, y, 0].ID;
+                        int brokenBlock = world.Map[x, y, 0].ID;
                         world.Map[x, y, 0] = new Block { ID = 0 };
                         update.packetType = GameUpdatePacketType.BreakTile;
 
-                        if (ItemData.GetProperty(addb, "Dynamite"))
+                        if (ItemData.GetProperty(brokenBlock, "Dynamite"))
                         {
                             world.CreateExplosion(x, y, 7, true, true, RNG, true);
                             world.CreateExplosionBG(x, y, 5, true, true, RNG, true, false);
                         }
                         else
                         {
-                            if (ItemData.GetProperty(addb, "WorldLock"))
+                            if (ItemData.GetProperty(brokenBlock, "WorldLock"))
                             {
                                 world.WorldLockedBy = 0;
                                 world.WorldLockedByName = "";
@@ -746,32 +745,32 @@ namespace GrowaloneServerV1
                                         SendApplyWorldLock(p, new LockedArea(x, y, 0), 0);
                                     }
                                 }
-                                playerDatas[peer.RemoteUniqueIdentifier].inventory.AddItem(addb, 1);
-                                GameUpdatePacket packetc = new GameUpdatePacket();
-                                packetc.packetType = GameUpdatePacketType.AddItem;
-                                packetc.blockPlaced = addb;
-                                packetc.playerID2 = 1;
-                                SendPacketRaw(peer, NetMessage.GamePacket, packetc.GetBytes());
+                                playerDatas[peer.RemoteUniqueIdentifier].inventory.AddItem(brokenBlock, 1);
+                                GameUpdatePacket addItem = new GameUpdatePacket();
+                                addItem.packetType = GameUpdatePacketType.AddItem;
+                                addItem.blockPlaced = brokenBlock;
+                                addItem.playerID2 = 1;
+                                SendPacketRaw(peer, NetMessage.GamePacket, addItem.GetBytes());
                             }
-                            if (ItemData.GetProperty(addb, "SmallLock") || ItemData.GetProperty(addb, "LargeLock") || ItemData.GetProperty(addb, "MediumLock"))
+                            if (ItemData.GetProperty(brokenBlock, "SmallLock") || ItemData.GetProperty(brokenBlock, "LargeLock") || ItemData.GetProperty(brokenBlock, "MediumLock"))
                             {
                                 return;
                             }
-                            if (ItemData.GetProperty(addb, "NoDrop") == false)
+                            if (ItemData.GetProperty(brokenBlock, "NoDrop") == false)
                             {
-                                int last = RNG.Next(0, 100);
-                                if (last <= 30)
+                                int dropRoll = RNG.Next(0, 100);
+                                if (dropRoll <= 30)
                                 {
                                     playerDatas[peer.RemoteUniqueIdentifier].Gems++;
                                     UpdateGems(peer);
                                 }
-                                else if (last >= 70)
+                                else if (dropRoll >= 70)
                                 {
-                                    world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), addb, 1);
+                                    world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), brokenBlock, 1);
                                 }
                                 else
                                 {
-                                    world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), addb + 1, 1);
+                                    world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), brokenBlock + 1, 1);
                                 }
                             }
                         }
@@ -788,11 +787,11 @@ namespace GrowaloneServerV1
                         if (ItemData.GetProperty(tile, "Background")) return;
                         world.Map[x, y, 0] = new Block { ID = tile };
                         update.packetType = GameUpdatePacketType.SetTile;
-                        GameUpdatePacket packetb = new GameUpdatePacket();
-                        packetb.packetType = GameUpdatePacketType.RemoveItem;
-                        packetb.blockPlaced = tile;
-                        packetb.playerID2 = 1;
-                        SendPacketRaw(peer, NetMessage.GamePacket, packetb.GetBytes());
+                        GameUpdatePacket removeItem = new GameUpdatePacket();
+                        removeItem.packetType = GameUpdatePacketType.RemoveItem;
+                        removeItem.blockPlaced = tile;
+                        removeItem.playerID2 = 1;
+                        SendPacketRaw(peer, NetMessage.GamePacket, removeItem.GetBytes());
                         playerData.inventory.DrainItem(tile, 1);
                     }
                     else return;
@@ -832,11 +831,11 @@ namespace GrowaloneServerV1
                         update.packetType = GameUpdatePacketType.PlantTree;
                         update.blockPlaced--;
 
-                        GameUpdatePacket packetd = new GameUpdatePacket();
-                        packetd.packetType = GameUpdatePacketType.RemoveItem;
-                        packetd.blockPlaced = tile;
-                        packetd.playerID2 = 1;
-                        SendPacketRaw(peer, NetMessage.GamePacket, packetd.GetBytes());
+                        GameUpdatePacket removeItem = new GameUpdatePacket();
+                        removeItem.packetType = GameUpdatePacketType.RemoveItem;
+                        removeItem.blockPlaced = tile;
+                        removeItem.playerID2 = 1;
+                        SendPacketRaw(peer, NetMessage.GamePacket, removeItem.GetBytes());
                         playerData.inventory.DrainItem(tile, 1);
                     }
                     else if (world.Map[x, y, 0].ID == 74 && OwnsArea(world, x, y, playerData.userID, playerData))
@@ -849,11 +848,11 @@ namespace GrowaloneServerV1
                         {
                             update.packetType = GameUpdatePacketType.PlantTree;
                             update.blockPlaced = world.Map[x, y, 0].IntData[0];
-                            GameUpdatePacket packetd = new GameUpdatePacket();
-                            packetd.packetType = GameUpdatePacketType.RemoveItem;
-                            packetd.blockPlaced = tile;
-                            packetd.playerID2 = 1;
-                            SendPacketRaw(peer, NetMessage.GamePacket, packetd.GetBytes());
+                            GameUpdatePacket removeItem = new GameUpdatePacket();
+                            removeItem.packetType = GameUpdatePacketType.RemoveItem;
+                            removeItem.blockPlaced = tile;
+                            removeItem.playerID2 = 1;
+                            SendPacketRaw(peer, NetMessage.GamePacket, removeItem.GetBytes());
                         }
                         else return;
                     }
@@ -878,13 +877,13 @@ namespace GrowaloneServerV1
                 case GameUpdatePacketType.BreakBackground:
                     if (world.Map[x, y, 1].ID != 0 && OwnsArea(world, x, y, playerData.userID, playerData))
                     {
-                        int addb = world.Map[x, y, 1].ID;
+                        int brokenBlock = world.Map[x, y, 1].ID;
                         world.Map[x, y, 1] = new Block { ID = 0 };
                         update.packetType = GameUpdatePacketType.BreakBackground;
-                        if (ItemData.GetProperty(addb, "NoDrop") == false)
+                        if (ItemData.GetProperty(brokenBlock, "NoDrop") == false)
                         {
-                            int last = RNG.Next(0, 100);
-                            if (last <= 30)
+                            int dropRoll = RNG.Next(0, 100);
+                            if (dropRoll <= 30)
                             {
                                 playerDatas[peer.RemoteUniqueIdentifier].Gems++;
                                 GameUpdatePacket gemsUpdate = new GameUpdatePacket();
@@ -892,13 +891,13 @@ namespace GrowaloneServerV1
                                 gemsUpdate.blockPlaced = playerDatas[peer.RemoteUniqueIdentifier].Gems;
                                 SendPacketRaw(peer, NetMessage.GamePacket, gemsUpdate.GetBytes());
                             }
-                            else if (last >= 70)
+                            else if (dropRoll >= 70)
                             {
-                                world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), addb, 1);
+                                world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), brokenBlock, 1);
                             }
                             else
                             {
-                                world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), addb + 1, 1);
+                                world.DropItem((x * 32) + RNG.Next(0, 16), y * 32 + RNG.Next(0, 16), brokenBlock + 1, 1);
                             }
                         }
                     }
@@ -912,11 +911,11 @@ namespace GrowaloneServerV1
                         if (ItemData.GetProperty(tile, "Background") == false) return;
                         world.Map[x, y, 1] = new Block { ID = tile };
                         update.packetType = GameUpdatePacketType.SetTileBG;
-                        GameUpdatePacket packetb = new GameUpdatePacket();
-                        packetb.packetType = GameUpdatePacketType.RemoveItem;
-                        packetb.blockPlaced = tile;
-                        packetb.playerID2 = 1;
-                        SendPacketRaw(peer, NetMessage.GamePacket, packetb.GetBytes());
+                        GameUpdatePacket removeItem = new GameUpdatePacket();
+                        removeItem.packetType = GameUpdatePacketType.RemoveItem;
+                        removeItem.blockPlaced = tile;
+                        removeItem.playerID2 = 1;
+                        SendPacketRaw(peer, NetMessage.GamePacket, removeItem.GetBytes());
                         playerData.inventory.DrainItem(tile, 1);
                     }
                     else return;
