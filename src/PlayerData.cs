@@ -81,7 +81,7 @@ namespace GrowaloneServerV1 {
 		[NonSerialized]
 		public string passConfEntered = "";
 		[NonSerialized]
-		public string contactIEntered = "";
+		public string contactInfoEntered = "";
 
 		[NonSerialized]
 		public bool hasAcceptedGDPR = false;

@@ -13,9 +13,9 @@ namespace GrowaloneServerV1
     {
         public void UpdateEveryWorld()
         {
-            bool shallWe = (worldDatabase.worlds.Count > 35);
+            bool unloadEmptyWorlds = (worldDatabase.worlds.Count > 35);
 
-            List<string> toGoToDeath = new List<string>();
+            List<string> worldsToUnload = new List<string>();
 
             foreach (var pair in worldDatabase.worlds)
             {
@@ -30,26 +30,26 @@ namespace GrowaloneServerV1
                     world.pSwitchPrevState = pSwitchState;
                 }
 
-                if (shallWe)
+                if (unloadEmptyWorlds)
                 {
                     if (world.currentPeople < 1)
                     {
-                        toGoToDeath.Add(pair.Key);
+                        worldsToUnload.Add(pair.Key);
                     }
                 }
             }
 
-            foreach (var str in toGoToDeath)
+            foreach (var name in worldsToUnload)
             {
-                worldDatabase.worlds[str].Save();
-                worldDatabase.worlds.Remove(str);
+                worldDatabase.worlds[name].Save();
+                worldDatabase.worlds.Remove(name);
             }
         }
 
         public void OnUseDoor(NetConnection peer, World world, GameUpdatePacket p)
         {
-            var dest = world.Map[(int)p.punchedTileX, (int)p.punchedTileY, 0].StringData[1];
-            var destW = world.Map[(int)p.punchedTileX, (int)p.punchedTileY, 0].StringData[3];
+            var dest = world.Map[p.punchedTileX, p.punchedTileY, 0].StringData[1];
+            var destW = world.Map[p.punchedTileX, p.punchedTileY, 0].StringData[3];
             World destination = world;
 
             if (destW != world.Name && !string.IsNullOrWhiteSpace(destW))
@@ -80,13 +80,13 @@ namespace GrowaloneServerV1
                         {
                             if (destination.Map[x, y, 0].StringData[2] != "")
                             {
-                                GameUpdatePacket pch = new GameUpdatePacket();
-                                pch.packetType = GameUpdatePacketType.SetOwnPos;
-                                pch.X = x;
-                                pch.Y = y;
+                                GameUpdatePacket setOwnPos = new GameUpdatePacket();
+                                setOwnPos.packetType = GameUpdatePacketType.SetOwnPos;
+                                setOwnPos.X = x;
+                                setOwnPos.Y = y;
                                 playerDatas[peer.RemoteUniqueIdentifier].x = x;
                                 playerDatas[peer.RemoteUniqueIdentifier].y = y;
-                                SendPacketRaw(peer, NetMessage.GamePacket, pch.GetBytes());
+                                SendPacketRaw(peer, NetMessage.GamePacket, setOwnPos.GetBytes());
                                 foundTpDoorDest = true;
                                 break;
                             }
@@ -111,13 +111,13 @@ namespace GrowaloneServerV1
                         }
                     }
                 }
-                GameUpdatePacket pch = new GameUpdatePacket();
-                pch.packetType = GameUpdatePacketType.SetOwnPos;
-                pch.X = doorX;
-                pch.Y = doorY;
+                GameUpdatePacket setOwnPos = new GameUpdatePacket();
+                setOwnPos.packetType = GameUpdatePacketType.SetOwnPos;
+                setOwnPos.X = doorX;
+                setOwnPos.Y = doorY;
                 playerDatas[peer.RemoteUniqueIdentifier].x = doorX;
                 playerDatas[peer.RemoteUniqueIdentifier].y = doorY;
-                SendPacketRaw(peer, NetMessage.GamePacket, pch.GetBytes());
+                SendPacketRaw(peer, NetMessage.GamePacket, setOwnPos.GetBytes());
             }
         }
 
@@ -129,26 +129,25 @@ namespace GrowaloneServerV1
                 pD.usernameEntered = "";
                 pD.passwordEntered = "";
                 pD.passConfEntered = "";
-                pD.contactIEntered = "";
+                pD.contactInfoEntered = "";
                 SendPacket(peer, NetMessage.ConsoleLog, "`4Unable to register`o: Have you read and accepted the Terms of Service?");
                 return;
             }
-            int isRegistered = RegisterPlayer(ref pD, pD.usernameEntered, pD.passwordEntered, pD.passConfEntered, pD.contactIEntered);
+            int registerResult = RegisterPlayer(ref pD, pD.usernameEntered, pD.passwordEntered, pD.passConfEntered, pD.contactInfoEntered);
             string usernameEntered = pD.usernameEntered, passwordEntered = pD.passwordEntered;
             pD.usernameEntered = "";
             pD.passwordEntered = "";
             pD.passConfEntered = "";
-            pD.contactIEntered = "";
+            pD.contactInfoEntered = "";
             playerDatas[peer.RemoteUniqueIdentifier] = pD;
-            switch (isRegistered)
+            switch (registerResult)
             {
                 case 1:
                     BinarySerialization p = new BinarySerialization();
                     p.AddByte(1);
                     p.AddString(usernameEntered);
                     p.AddString(passwordEntered);
-                    byte[] bytes = p.buffer;
-                    SendPacketRaw(peer, NetMessage.SetHasGrowTogetherAccount, bytes);
+                    SendPacketRaw(peer, NetMessage.SetHasGrowTogetherAccount, p.buffer);
                     SendPacket(peer, NetMessage.ConsoleLog, "`2Created your account successfully! Relogging...");
                     peer.Disconnect("Bye");
                     break;
@@ -272,7 +271,7 @@ namespace GrowaloneServerV1
                                             Console.WriteLine("Entering world " + worldToJoin);
                                             OnEnterWorld(msg.SenderConnection, worldToJoin);
                                         }
-                                        catch(Exception asd) { Console.WriteLine("It failed: " + asd.ToString()); }
+                                        catch(Exception e) { Console.WriteLine("It failed: " + e.ToString()); }
                                     }
                                     if (messageString.StartsWith("action|drop\nitem|"))
                                     {
@@ -309,9 +308,9 @@ namespace GrowaloneServerV1
                                         string[] splits = messageString.Substring("action|dialog_return\n".Length).Split(new char[] { '\n' });
                                         CustomDialogType dialogType = CustomDialogType.Unknown;
                                         PlayerData pD = playerDatas[conn.RemoteUniqueIdentifier];
-                                        foreach (var textb in splits)
+                                        foreach (var line in splits)
                                         {
-                                            var splits2 = textb.Split('|');
+                                            var splits2 = line.Split('|');
                                             if (splits2.Length > 1)
                                             {
                                                 switch (dialogType)
@@ -329,7 +328,7 @@ namespace GrowaloneServerV1
                                                                 pD.passConfEntered = splits2[1];
                                                                 break;
                                                             case "contact_info":
-                                                                pD.contactIEntered = splits2[1];
+                                                                pD.contactInfoEntered = splits2[1];
                                                                 break;
                                                             case "gdpr_agree":
                                                                 pD.hasAcceptedGDPR = splits2[1] == "1";
@@ -426,9 +425,9 @@ namespace GrowaloneServerV1
                                         string[] splits = messageString.Substring("2347923148912|2347238971444_dialog_return\n".Length).Split(new char[] { '\n' });
                                         string text = "";
                                         string dialogName = "";
-                                        foreach (var text2 in splits)
+                                        foreach (var line in splits)
                                         {
-                                            var splits2 = text2.Split('|');
+                                            var splits2 = line.Split('|');
                                             if (splits2.Length > 1)
                                             {
                                                 if (splits2[0] == "dialog_name")
@@ -501,17 +500,17 @@ namespace GrowaloneServerV1
                                             if (ItemData.GetProperty(world.Map[x, y, 0].ID, "TpDoor"))
                                             {
                                                 var idOfTpDoor = world.Map[x, y, 0].ID;
-                                                var str2 = text.Split(':');
-                                                if (str2.Length > 2)
+                                                var codeParts = text.Split(':');
+                                                if (codeParts.Length > 2)
                                                 {
-                                                    var dest = str2[0];
-                                                    var destID = str2[1];
-                                                    var myDoorID = str2[2];
+                                                    var dest = codeParts[0];
+                                                    var destID = codeParts[1];
+                                                    var myDoorID = codeParts[2];
                                                     string destWorld = "";
                                                     string doorPW = "";
-                                                    if (str2.Length > 3)
+                                                    if (codeParts.Length > 3)
                                                     {
-                                                        destWorld = str2[3];
+                                                        destWorld = codeParts[3];
                                                     }
                                                     else
                                                     {
@@ -521,9 +520,9 @@ namespace GrowaloneServerV1
                                                     {
                                                         destWorld = world.Name;
                                                     }
-                                                    if (str2.Length > 4)
+                                                    if (codeParts.Length > 4)
                                                     {
-                                                        doorPW = str2[4];
+                                                        doorPW = codeParts[4];
                                                     }
                                                     else
                                                     {
@@ -551,8 +550,8 @@ namespace GrowaloneServerV1
                                         }
                                         if (dialogName == "get_growid_step_4")
                                         {
-                                            playerDatas[conn.RemoteUniqueIdentifier].contactIEntered = text;
-                                            SendPacket(msg.SenderConnection, NetMessage.GameMessage, "action|dialog_request\nmsg|STEP 5/5: Are you sure you want to create an account? Make sure you agree to the Growalone TOS at `1http://game.example/tos`w.\\n\\nYour account info is as follows:\\nAccount name: " + playerDatas[conn.RemoteUniqueIdentifier].usernameEntered + "\\nPassword: " + playerDatas[conn.RemoteUniqueIdentifier].passwordEntered + "\\nContact info: " + playerDatas[conn.RemoteUniqueIdentifier].contactIEntered + "\\n\\nAre you ABSOLUTELY sure this is the right information? If not, press ESC and try to get a GrowTogether account from the pause menu again.\nconf|Press ENTER to continue, or ESC to cancel anytime.\ntitle|Getting a GrowTogether account - Step 5/5\niname|get_growid_step_5\nicon|164");
+                                            playerDatas[conn.RemoteUniqueIdentifier].contactInfoEntered = text;
+                                            SendPacket(msg.SenderConnection, NetMessage.GameMessage, "action|dialog_request\nmsg|STEP 5/5: Are you sure you want to create an account? Make sure you agree to the Growalone TOS at `1http://game.example/tos`w.\\n\\nYour account info is as follows:\\nAccount name: " + playerDatas[conn.RemoteUniqueIdentifier].usernameEntered + "\\nPassword: " + playerDatas[conn.RemoteUniqueIdentifier].passwordEntered + "\\nContact info: " + playerDatas[conn.RemoteUniqueIdentifier].contactInfoEntered + "\\n\\nAre you ABSOLUTELY sure this is the right information? If not, press ESC and try to get a GrowTogether account from the pause menu again.\nconf|Press ENTER to continue, or ESC to cancel anytime.\ntitle|Getting a GrowTogether account - Step 5/5\niname|get_growid_step_5\nicon|164");
                                         }
                                     }
 
@@ -576,9 +575,9 @@ namespace GrowaloneServerV1
 
                                     if (messageString.StartsWith("action|buy\nitem|"))
                                     {
-                                        var itemtb = messageString.Substring("action|buy\nitem|".Length);
-                                        playerDatas[conn.RemoteUniqueIdentifier].wantsToBuyThis = itemtb;
-                                        switch (itemtb)
+                                        var shopItem = messageString.Substring("action|buy\nitem|".Length);
+                                        playerDatas[conn.RemoteUniqueIdentifier].wantsToBuyThis = shopItem;
+                                        switch (shopItem)
                                         {
                                             case "SMALLLOCK":
                                                 SendPacket(conn, NetMessage.GameMessage, "action|dialog_request\nmsg|Are you sure you want to buy Small Lock for 50 coins?\ntitle|Buy Small Lock\nicon|26\niname|buy_item");
@@ -622,29 +621,29 @@ namespace GrowaloneServerV1
                                                 break;
                                         }
                                     }
-                                    int modifierID;
-                                    if (messageString.StartsWith("action|info\n|itemID|") && int.TryParse(messageString.Substring("action|info\n|itemID|".Length), out modifierID))
+                                    int itemID;
+                                    if (messageString.StartsWith("action|info\n|itemID|") && int.TryParse(messageString.Substring("action|info\n|itemID|".Length), out itemID))
                                     {
                                         try
                                         {
-                                            SendPacket(msg.SenderConnection, NetMessage.GameMessage, "action|dialog_request\nmsg|" + ItemData.ReturnItemInfo(modifierID) + "\ntitle|About " + ItemData.ReturnItemName(modifierID) + "\nicon|" + modifierID.ToString());
+                                            SendPacket(msg.SenderConnection, NetMessage.GameMessage, "action|dialog_request\nmsg|" + ItemData.ReturnItemInfo(itemID) + "\ntitle|About " + ItemData.ReturnItemName(itemID) + "\nicon|" + itemID.ToString());
                                         }
                                         catch
                                         {
                                             SendPacket(msg.SenderConnection, NetMessage.GameMessage, "action|dialog_request\nmsg|Info about this item is unavailable.\ntitle|\nicon|218");
                                         }
                                     }
-                                    if (messageString.StartsWith("action|trash\n|itemID|") && int.TryParse(messageString.Substring("action|trash\n|itemID|".Length), out modifierID))
+                                    if (messageString.StartsWith("action|trash\n|itemID|") && int.TryParse(messageString.Substring("action|trash\n|itemID|".Length), out itemID))
                                     {
-                                        if (ItemData.IsRemovable(modifierID))
+                                        if (ItemData.IsRemovable(itemID))
                                         {
-                                            playerDatas[conn.RemoteUniqueIdentifier].inventory.DrainItem(modifierID, -1);
+                                            playerDatas[conn.RemoteUniqueIdentifier].inventory.DrainItem(itemID, -1);
 
-                                            GameUpdatePacket packetc = new GameUpdatePacket();
-                                            packetc.packetType = GameUpdatePacketType.RemoveItem;
-                                            packetc.playerID2 = -1;
-                                            packetc.blockPlaced = modifierID;
-                                            SendPacketRaw(conn, NetMessage.GamePacket, packetc.GetBytes());
+                                            GameUpdatePacket removeItem = new GameUpdatePacket();
+                                            removeItem.packetType = GameUpdatePacketType.RemoveItem;
+                                            removeItem.playerID2 = -1;
+                                            removeItem.blockPlaced = itemID;
+                                            SendPacketRaw(conn, NetMessage.GamePacket, removeItem.GetBytes());
                                         }
                                     }
                                     PlayerData pd;
@@ -666,31 +665,30 @@ namespace GrowaloneServerV1
                                                             SendConsoleMessage(conn, "`oUsage: `2/item <id> [count]");
                                                             break;
                                                         }
-                                                        int idStr1 = 0;
-                                                        int countStr1 = 200;
-                                                        if (!int.TryParse(split[1], out idStr1))
+                                                        int id = 0;
+                                                        int count = 200;
+                                                        if (!int.TryParse(split[1], out id))
                                                         {
                                                             SendConsoleMessage(conn, "`oUsage: `2/item <id> [count]");
                                                             break;
                                                         }
                                                         if (split.Length > 2)
                                                         {
-                                                            int.TryParse(split[2], out countStr1);
+                                                            int.TryParse(split[2], out count);
                                                         }
-                                                        playerDatas[conn.RemoteUniqueIdentifier].inventory.AddItem(idStr1, countStr1);
+                                                        playerDatas[conn.RemoteUniqueIdentifier].inventory.AddItem(id, count);
 
-                                                        GameUpdatePacket packetb = new GameUpdatePacket();
-                                                        packetb.packetType = GameUpdatePacketType.AddItem;
-                                                        packetb.blockPlaced = idStr1;
-                                                        packetb.playerID2 = countStr1;
-                                                        SendPacketRaw(conn, NetMessage.GamePacket, packetb.GetBytes());
+                                                        GameUpdatePacket addItem = new GameUpdatePacket();
+                                                        addItem.packetType = GameUpdatePacketType.AddItem;
+                                                        addItem.blockPlaced = id;
+                                                        addItem.playerID2 = count;
+                                                        SendPacketRaw(conn, NetMessage.GamePacket, addItem.GetBytes());
                                                     }
                                                 }
                                                 else if (text.StartsWith("/stats"))
                                                 {
-                                                    var now = DateTime.Now;
-                                                    var timeoutOfStarted = now - startedAt;
-                                                    SendConsoleMessage(conn, $"`oGrowTogether Server Stats\nUptime: {timeoutOfStarted}\nPlayers connected: {server.ConnectionsCount}\nWorlds loaded: {worldDatabase.GetWorldCount()}\n" + "`wNon-Official GrowTogether Server`o\nVersion: 1.3.1\nServer V1.10");
+                                                    var uptime = DateTime.Now - startedAt;
+                                                    SendConsoleMessage(conn, $"`oGrowTogether Server Stats\nUptime: {uptime}\nPlayers connected: {server.ConnectionsCount}\nWorlds loaded: {worldDatabase.GetWorldCount()}\n" + "`wNon-Official GrowTogether Server`o\nVersion: 1.3.1\nServer V1.10");
                                                 }
                                                 else if (text.StartsWith("/ghost"))
                                                 {
@@ -762,9 +760,9 @@ namespace GrowaloneServerV1
                                                         if (plrData.rankLevel >= 10)
                                                         {
                                                             World world = GetPlayersWorld(conn);
-                                                            string cBanName = "";
-                                                            bool foundPlr = false;
-                                                            bool banPlr = false;
+                                                            string banName = "";
+                                                            bool exactName = false;
+                                                            bool permanent = false;
                                                             int banTime = 0;
                                                             string banReason = "No reason specified";
                                                             string[] args = text.Split(' ');
@@ -782,12 +780,12 @@ namespace GrowaloneServerV1
                                                                 }
                                                                 else if (args[1].StartsWith("/"))
                                                                 {
-                                                                    cBanName = args[1].Substring(1);
-                                                                    foundPlr = true;
+                                                                    banName = args[1].Substring(1);
+                                                                    exactName = true;
                                                                 }
                                                                 else
                                                                 {
-                                                                    cBanName = args[1];
+                                                                    banName = args[1];
                                                                 }
                                                             }
                                                             if (args.Length > 3)
@@ -802,7 +800,7 @@ namespace GrowaloneServerV1
                                                                     banTime = i * 60;
                                                                 } else if (args[2] == "perma")
                                                                 {
-                                                                    banPlr = true;
+                                                                    permanent = true;
                                                                 }
                                                                 else
                                                                 {
@@ -810,7 +808,7 @@ namespace GrowaloneServerV1
                                                                 }
                                                             }
 
-                                                            if (string.IsNullOrWhiteSpace(cBanName))
+                                                            if (string.IsNullOrWhiteSpace(banName))
                                                             {
                                                                 SendConsoleMessage(conn, $"`4You haven't typed a name to ban.");
                                                                 break;
@@ -821,16 +819,16 @@ namespace GrowaloneServerV1
                                                             {
                                                                 if (p.Status == NetConnectionStatus.Connected && playerDatas.ContainsKey(p.RemoteUniqueIdentifier))
                                                                 {
-                                                                    if (foundPlr)
+                                                                    if (exactName)
                                                                     {
-                                                                        if (playerDatas[p.RemoteUniqueIdentifier].name.ToLower() == cBanName.ToLower())
+                                                                        if (playerDatas[p.RemoteUniqueIdentifier].name.ToLower() == banName.ToLower())
                                                                         {
                                                                             peers.Add(p);
                                                                             break; // limit it
                                                                         }
                                                                         continue;
                                                                     }
-                                                                    if (playerDatas[p.RemoteUniqueIdentifier].name.ToLower().StartsWith(cBanName.ToLower()))
+                                                                    if (playerDatas[p.RemoteUniqueIdentifier].name.ToLower().StartsWith(banName.ToLower()))
                                                                     {
                                                                         peers.Add(p);
                                                                     }
@@ -838,14 +836,14 @@ namespace GrowaloneServerV1
                                                             }
                                                             if (peers.Count > 1)
                                                             {
-                                                                string str2 = $"`oMultiple players have names starting with `w{cBanName}``, here they are: ";
-                                                                bool staaInit = false;
+                                                                string nameList = $"`oMultiple players have names starting with `w{banName}``, here they are: ";
+                                                                bool listStarted = false;
                                                                 foreach (var s in peers)
                                                                 {
-                                                                    str2 += (staaInit ? ", " : "`w") + playerDatas[s.RemoteUniqueIdentifier].PlayerName;
-                                                                    staaInit = true;
+                                                                    nameList += (listStarted ? ", " : "`w") + playerDatas[s.RemoteUniqueIdentifier].PlayerName;
+                                                                    listStarted = true;
                                                                 }
-                                                                SendConsoleMessage(conn, str2);
+                                                                SendConsoleMessage(conn, nameList);
                                                                 SendConsoleMessage(conn, $"`oUse / prefix on player name to choose whoever to ban.");
                                                             }
                                                             else if (peers.Count == 0)
@@ -855,7 +853,7 @@ namespace GrowaloneServerV1
                                                             else if (peers.Count == 1)
                                                             {
                                                                 SendConsoleMessage(conn, $"`oYou banned player `w{playerDatas[peers[0].RemoteUniqueIdentifier].PlayerName}`o.");
-                                                                BanPlayer(peers[0], ((banPlr) ? -1 : banTime), plrData.PlayerName, banReason);
+                                                                BanPlayer(peers[0], ((permanent) ? -1 : banTime), plrData.PlayerName, banReason);
                                                             }
                                                         }
                                                     }
@@ -939,8 +937,6 @@ namespace GrowaloneServerV1
                                                             break;
                                                         }
                                                         var bMsg = text.Substring(1 + split[0].Length);
-                                                        var senderName = playerDatas[conn.RemoteUniqueIdentifier].name;
-                                                        var senderWorld = playerDatas[conn.RemoteUniqueIdentifier].currentWorld;
                                                         foreach (var p in server.Connections)
                                                         {
                                                             if (p.Status == NetConnectionStatus.Connected)
@@ -952,8 +948,7 @@ namespace GrowaloneServerV1
                                                 }
                                                 else if (text.StartsWith("/time"))
                                                 {
-                                                    var dt = DateTime.Now;
-                                                    SendConsoleMessage(conn, $"`2Current server time is {dt}.");
+                                                    SendConsoleMessage(conn, $"`2Current server time is {DateTime.Now}.");
                                                 }
                                                 else if (text.StartsWith("/nick "))
                                                 {
@@ -1025,7 +1020,6 @@ namespace GrowaloneServerV1
                                 }
                                 else if (packetId == NetMessage.LogonRequest)
                                 {
-                                    var conn2 = msg.SenderConnection;
                                     var length = msg.ReadInt32();
                                     if (length < 0 || length > msg.LengthBytes - 8) break;
                                     var data = msg.ReadBytes(length);
@@ -1034,11 +1028,11 @@ namespace GrowaloneServerV1
                                     Console.WriteLine("Got logon packet from user");
 
                                     string requestedName = "";
-                                    string tankIDName = "";
-                                    string tankIDPass = "";
+                                    string accountName = "";
+                                    string accountPassword = "";
                                     bool wantsSignIn = false;
                                     string companyName = "";
-                                    string clientDataHash = "";
+                                    string productName = "";
                                     string assemblyGuid = "";
                                     string clientVersion = "";
                                     string machineGuid = "";
@@ -1053,73 +1047,73 @@ namespace GrowaloneServerV1
                                     string PrimaryHash = "";
                                     string MotherboardSerial = "";
                                     bool is64BitOS = true;
-                                    foreach (var txt in messages)
+                                    foreach (var line in messages)
                                     {
-                                        var txta = txt.Split('|');
-                                        if (txta.Length > 1)
+                                        var fields = line.Split('|');
+                                        if (fields.Length > 1)
                                         {
-                                            switch (txta[0])
+                                            switch (fields[0])
                                             {
                                                 case "requestedName":
-                                                    requestedName = txta[1];
+                                                    requestedName = fields[1];
                                                     break;
                                                 case "accountName":
-                                                    tankIDName = txta[1];
+                                                    accountName = fields[1];
                                                     break;
                                                 case "accPassword":
-                                                    tankIDPass = txta[1];
+                                                    accountPassword = fields[1];
                                                     break;
                                                 case "CompanyName":
-                                                    companyName = txta[1];
+                                                    companyName = fields[1];
                                                     break;
                                                 case "ProductName":
-                                                    clientDataHash = txta[1];
+                                                    productName = fields[1];
                                                     break;
                                                 case "userName":
-                                                    userName = txta[1];
+                                                    userName = fields[1];
                                                     break;
                                                 case "machineName":
-                                                    machineName = txta[1];
+                                                    machineName = fields[1];
                                                     break;
                                                 case "AssemblyGuid":
-                                                    assemblyGuid = txta[1];
+                                                    assemblyGuid = fields[1];
                                                     break;
                                                 case "ProductVersion":
-                                                    clientVersion = txta[1];
+                                                    clientVersion = fields[1];
                                                     break;
                                                 case "wantsSignIn":
-                                                    wantsSignIn = txta[1] == "1";
+                                                    wantsSignIn = fields[1] == "1";
                                                     break;
                                                 case "is64BitOS":
-                                                    is64BitOS = txta[1] == "1";
+                                                    is64BitOS = fields[1] == "1";
                                                     break;
                                                 case "UID0":
-                                                    machineGuid = txta[1];
+                                                    machineGuid = fields[1];
                                                     break;
                                                 case "UID1":
-                                                    macAddrs = new string[txta.Length - 1];
-                                                    Array.Copy(txta, 1, macAddrs, 0, macAddrs.Length);
+                                                    macAddrs = new string[fields.Length - 1];
+                                                    Array.Copy(fields, 1, macAddrs, 0, macAddrs.Length);
                                                     break;
                                                 case "UID2":
-                                                    DiskSerial = txta[1];
+                                                    DiskSerial = fields[1];
                                                     break;
                                                 case "UID3":
-                                                    CpuId = txta[1];
+                                                    CpuId = fields[1];
                                                     break;
                                                 case "UID4":
-                                                    UniqueId = txta[1];
+                                                    UniqueId = fields[1];
                                                     break;
                                                 case "UID5":
-                                                    MonitorID = txta[1];
+                                                    MonitorID = fields[1];
                                                     break;
                                                 case "UID6":
-                                                    VideoID = txta[1];
+                                                    VideoID = fields[1];
                                                     break;
                                                 case "UID7":
-                                                    PrimaryHash = txta[1];
+                                                    PrimaryHash = fields[1];
                                                     break;
                                                 case "UID8":
-                                                    MotherboardSerial = txta[1];
+                                                    MotherboardSerial = fields[1];
                                                     break;
                                             }
                                         }
@@ -1141,9 +1135,9 @@ namespace GrowaloneServerV1
                                     foreach (var banned in bans.bannedPlayerList)
                                     {
                                         Console.WriteLine("Counting bans...");
-                                        if (banned.playerName.ToLower() == tankIDName.ToLower()
+                                        if (banned.playerName.ToLower() == accountName.ToLower()
                                             || (banned.machineGuid.ToLower() == machineGuid.ToLower() && !string.IsNullOrWhiteSpace(machineGuid)) 
-                                            || (banned.playerName.ToLower() == tankIDName.ToLower() && !string.IsNullOrWhiteSpace(tankIDName)) 
+                                            || (banned.playerName.ToLower() == accountName.ToLower() && !string.IsNullOrWhiteSpace(accountName)) 
                                             || (banned.DiskSerial.ToLower() == DiskSerial.ToLower() && !string.IsNullOrWhiteSpace(DiskSerial)) 
                                             || (banned.CpuId.ToLower() == CpuId.ToLower() && !string.IsNullOrWhiteSpace(CpuId)) 
                                             || (banned.UniqueId.ToLower() == UniqueId.ToLower() && !string.IsNullOrWhiteSpace(UniqueId)) 
@@ -1163,22 +1157,22 @@ namespace GrowaloneServerV1
                                             }
                                             else if (banned.willExpire)
                                             {
-                                                SendPacket(conn2, NetMessage.ConsoleLog, "`2Welcome back`o: You are unbanned. Now be good!");
+                                                SendPacket(conn, NetMessage.ConsoleLog, "`2Welcome back`o: You are unbanned. Now be good!");
                                                 // Unbanned!
                                                 Console.WriteLine("Unbanned player who tries to join.");
                                                 bans.bannedPlayerList.Remove(banned);
                                                 break;
                                             }
                                             Console.WriteLine("Banned player tries to join.");
-                                            SendPacket(conn2, NetMessage.ConsoleLog, "`4Unable to log on: `oYou are currently banned.");
+                                            SendPacket(conn, NetMessage.ConsoleLog, "`4Unable to log on: `oYou are currently banned.");
                                             if (banned.willExpire)
                                             {
                                                 long timeBan = banned.bannedAt + banned.banDuration - Utils.GetTimeInSecsSinceEpoch();
-                                                SendPacket(conn2, NetMessage.ConsoleLog, "`oThe ban is issued by `w" + banned.bannedBy + "`o for `w" + banned.banReason + "`o and lasts `w" + Utils.LongToFormatTime(timeBan) + "`o.");
+                                                SendPacket(conn, NetMessage.ConsoleLog, "`oThe ban is issued by `w" + banned.bannedBy + "`o for `w" + banned.banReason + "`o and lasts `w" + Utils.LongToFormatTime(timeBan) + "`o.");
                                             }
                                             else
                                             {
-                                                SendPacket(conn2, NetMessage.ConsoleLog, "`oThe ban is issued by `w" + banned.bannedBy + "`o for `w" + banned.banReason + "`o and will `4never`o expire. Now stay out of the game!");
+                                                SendPacket(conn, NetMessage.ConsoleLog, "`oThe ban is issued by `w" + banned.bannedBy + "`o for `w" + banned.banReason + "`o and will `4never`o expire. Now stay out of the game!");
                                             }
                                             conn.Disconnect("Disconnected");
                                             isBanned = true;
@@ -1195,22 +1189,22 @@ namespace GrowaloneServerV1
                                     }
                                     if (assemblyGuid != "80bb5cca-bcce-45f6-8f58-e34be224818a" && assemblyGuid != "81f8d967-26c4-45b6-9c25-fc659bf705c9")
                                     {
-                                        SendPacket(conn2, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
+                                        SendPacket(conn, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
                                         conn.Disconnect("Disconnected");
                                     }
                                     else if (companyName != "dralaZa")
                                     {
-                                        SendPacket(conn2, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
+                                        SendPacket(conn, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
                                         conn.Disconnect("Disconnected");
                                     }
-                                    else if (clientDataHash != "Growalone" && clientDataHash != "GrowaloneAndroid")
+                                    else if (productName != "Growalone" && productName != "GrowaloneAndroid")
                                     {
-                                        SendPacket(conn2, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
+                                        SendPacket(conn, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
                                         conn.Disconnect("Disconnected");
                                     }
                                     else if (!clientVersion.StartsWith("1.3.1") && !clientVersion.StartsWith("0.2.0"))
                                     {
-                                        SendPacket(conn2, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
+                                        SendPacket(conn, NetMessage.ConsoleLog, "You are using the wrong version of Growalone. Please download a new one from http://game.example/!");
                                         conn.Disconnect("Disconnected");
                                     }
                                     else
@@ -1231,7 +1225,7 @@ namespace GrowaloneServerV1
                                             playerDatas[conn.RemoteUniqueIdentifier].MotherboardSerial = MotherboardSerial;
                                             playerDatas[conn.RemoteUniqueIdentifier].name = "Guest_" + requestedName;
                                             playerDatas[conn.RemoteUniqueIdentifier].isGuest = true;
-                                            playerDatas[conn.RemoteUniqueIdentifier].isUsingAndroid = clientDataHash == "GrowaloneAndroid";
+                                            playerDatas[conn.RemoteUniqueIdentifier].isUsingAndroid = productName == "GrowaloneAndroid";
                                             playerDatas[conn.RemoteUniqueIdentifier].displayName = "Guest_" + requestedName;
                                             playerDatas[conn.RemoteUniqueIdentifier].BackPackSlotsUpgraded = 8;
                                             playerDatas[conn.RemoteUniqueIdentifier].Gems = 0;
@@ -1239,14 +1233,14 @@ namespace GrowaloneServerV1
                                             playerDatas[conn.RemoteUniqueIdentifier].inventory = new Inventory(true);
                                             SendPlayerData(msg.SenderConnection, playerDatas[conn.RemoteUniqueIdentifier]);
                                             SendInventory(msg.SenderConnection, playerDatas[conn.RemoteUniqueIdentifier].inventory);
-                                            SendWorldSelect(conn2);
-                                            SendLogonDialog(conn2);
+                                            SendWorldSelect(conn);
+                                            SendLogonDialog(conn);
                                         }
                                         else
                                         {
                                             playerDatas[conn.RemoteUniqueIdentifier] = new PlayerData();
                                             PlayerData pD = playerDatas[conn.RemoteUniqueIdentifier];
-                                            int logData = LoginPlayer(tankIDName, tankIDPass, pD, out pD);
+                                            int loginResult = LoginPlayer(accountName, accountPassword, pD, out pD);
                                             pD.netID = peerIDCounter;
                                             peerIDCounter++;
                                             playerDatas[conn.RemoteUniqueIdentifier] = pD;
@@ -1273,11 +1267,11 @@ namespace GrowaloneServerV1
                                             {
                                                 playerDatas[conn.RemoteUniqueIdentifier].displayName = "`#@" + playerDatas[conn.RemoteUniqueIdentifier].displayName;
                                             }
-                                            switch (logData)
+                                            switch (loginResult)
                                             {
                                                 case 1:
                                                     playerDatas[conn.RemoteUniqueIdentifier].isIn = true;
-                                                    bool allone = false;
+                                                    bool kickedOther = false;
                                                     foreach (var p in server.Connections)
                                                     {
                                                         PlayerData pdP;
@@ -1287,29 +1281,29 @@ namespace GrowaloneServerV1
                                                             {
                                                                 SendConsoleMessage(p, "Someone else is logging on this account. There is no need to worry if this is you logging in from another device.");
                                                                 p.Disconnect("Bye");
-                                                                allone = true;
+                                                                kickedOther = true;
                                                             }
                                                         }
                                                     }
-                                                    if (allone == true)
+                                                    if (kickedOther == true)
                                                     {
                                                         SendConsoleMessage(conn, "`4ALREADY ON?! `oKicking off the other device so you can log on. (If this is you then there is no need to worry.)");
                                                     }
                                                     SendPlayerData(msg.SenderConnection, playerDatas[conn.RemoteUniqueIdentifier]);
                                                     SendInventory(msg.SenderConnection, playerDatas[conn.RemoteUniqueIdentifier].inventory);
-                                                    SendWorldSelect(conn2);
-                                                    SendLogonDialog(conn2);
+                                                    SendWorldSelect(conn);
+                                                    SendLogonDialog(conn);
                                                     break;
                                                 case -2:
-                                                    SendPacket(conn2, NetMessage.ConsoleLog, "`4Unable to log on: `oThat account is not registered!");
+                                                    SendPacket(conn, NetMessage.ConsoleLog, "`4Unable to log on: `oThat account is not registered!");
                                                     conn.Disconnect("Disconnect");
                                                     break;
                                                 case -1:
-                                                    SendPacket(conn2, NetMessage.ConsoleLog, "`4Unable to log on: `oWrong username or password!");
+                                                    SendPacket(conn, NetMessage.ConsoleLog, "`4Unable to log on: `oWrong username or password!");
                                                     conn.Disconnect("Disconnect");
                                                     break;
                                                 default:
-                                                    SendPacket(conn2, NetMessage.ConsoleLog, "`4Unable to log on: `oAn unknown error has occurred while trying to log in. Please try registering again.");
+                                                    SendPacket(conn, NetMessage.ConsoleLog, "`4Unable to log on: `oAn unknown error has occurred while trying to log in. Please try registering again.");
                                                     conn.Disconnect("Disconnect");
                                                     break;
                                             }
@@ -1363,19 +1357,19 @@ namespace GrowaloneServerV1
                                                 World world = GetPlayersWorld(conn);
                                                 if (world == null) break;
                                                 if (packet.punchedTileX < 0 || packet.punchedTileY < 0 || packet.punchedTileX >= world.Width || packet.punchedTileY >= world.Height) break;
-                                                if (ItemData.GetProperty(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "TpDoor"))
+                                                if (ItemData.GetProperty(world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "TpDoor"))
                                                 {
-                                                    if (!string.IsNullOrWhiteSpace(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].StringData[4]))
+                                                    if (!string.IsNullOrWhiteSpace(world.Map[packet.punchedTileX, packet.punchedTileY, 0].StringData[4]))
                                                     {
                                                         playerDatas[conn.RemoteUniqueIdentifier].packetForUseDoorLater = packet;
-                                                        SendInputDialog(conn, "enter_tpdoor_password", "This door is locked with a password, please enter it.", "Door Locked!", world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "`oPress `2ENTER`o to try this password, or `2ESC`o to not do that.");
+                                                        SendInputDialog(conn, "enter_tpdoor_password", "This door is locked with a password, please enter it.", "Door Locked!", world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "`oPress `2ENTER`o to try this password, or `2ESC`o to not do that.");
                                                     }
                                                     else
                                                     {
                                                         OnUseDoor(conn, world, packet);
                                                     }
                                                 }
-                                                if (ItemData.GetProperty(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "MainDoor"))
+                                                if (ItemData.GetProperty(world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "MainDoor"))
                                                 {
                                                     OnExitWorld(conn, playerDatas[conn.RemoteUniqueIdentifier].currentWorld);
                                                 }
@@ -1386,19 +1380,19 @@ namespace GrowaloneServerV1
                                                 World world = GetPlayersWorld(conn);
                                                 if (world == null) break;
                                                 if (packet.punchedTileX < 0 || packet.punchedTileY < 0 || packet.punchedTileX >= world.Width || packet.punchedTileY >= world.Height) break;
-                                                if (ItemData.GetProperty(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "SwitcherinoBlock"))
+                                                if (ItemData.GetProperty(world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "SwitcherinoBlock"))
                                                 {
                                                     world.onOffSwitchState = !world.onOffSwitchState;
                                                 }
-                                                if (ItemData.GetProperty(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "SwitcherinoBlockTF"))
+                                                if (ItemData.GetProperty(world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "SwitcherinoBlockTF"))
                                                 {
                                                     world.trueFalseSwitchState = !world.trueFalseSwitchState;
                                                 }
-                                                if (ItemData.GetProperty(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "SwitcherinoBlockNJ"))
+                                                if (ItemData.GetProperty(world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "SwitcherinoBlockNJ"))
                                                 {
                                                     world.ninjaSwitchState = !world.ninjaSwitchState;
                                                 }
-                                                if (ItemData.GetProperty(world.Map[(int)packet.punchedTileX, (int)packet.punchedTileY, 0].ID, "PressureSwitch"))
+                                                if (ItemData.GetProperty(world.Map[packet.punchedTileX, packet.punchedTileY, 0].ID, "PressureSwitch"))
                                                 {
                                                     world.pSwitchLastPressed = Utils.GetTimeInMsSinceEpoch() - 10;
                                                 }
@@ -1414,10 +1408,7 @@ namespace GrowaloneServerV1
                                         case GameUpdatePacketType.UseLock:
                                         case GameUpdatePacketType.UseWrench:
                                         case GameUpdatePacketType.HarvestTree:
-                                            int punchedX = packet.punchedTileX;
-                                            int punchedY = packet.punchedTileY;
-                                            int blck = packet.blockPlaced;
-                                            OnTileUpdate(punchedX, punchedY, blck, packet.packetType, msg.SenderConnection, playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].netID);
+                                            OnTileUpdate(packet.punchedTileX, packet.punchedTileY, packet.blockPlaced, packet.packetType, msg.SenderConnection, playerDatas[msg.SenderConnection.RemoteUniqueIdentifier].netID);
                                             break;
                                     }
                                 }
@@ -1484,13 +1475,13 @@ namespace GrowaloneServerV1
                     }
                 }
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                string theFunnyFileName = "ServerCrashReport_{0}.{1}.{2}_at_{3}.{4}.{5},{6}.txt";
-                theFunnyFileName = string.Format(theFunnyFileName, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Year, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
-                Console.WriteLine("Uh oh! Looks like the server crashed, because dralaZa wrote bad code! Send this message and the log file\n('"+ theFunnyFileName + "') to the Discord server at https://chat.example/invite to report this bug!");
-                string whatUwu_We_gotOwOMessage = "Uh oh! Looks like the server crashed, because dralaZa wrote bad code! See the exception message below:\n"+e2.ToString();
-                File.WriteAllText(theFunnyFileName, whatUwu_We_gotOwOMessage);
+                string crashReportFileName = "ServerCrashReport_{0}.{1}.{2}_at_{3}.{4}.{5},{6}.txt";
+                crashReportFileName = string.Format(crashReportFileName, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Year, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
+                Console.WriteLine("Uh oh! Looks like the server crashed, because dralaZa wrote bad code! Send this message and the log file\n('"+ crashReportFileName + "') to the Discord server at https://chat.example/invite to report this bug!");
+                string crashReport = "Uh oh! Looks like the server crashed, because dralaZa wrote bad code! See the exception message below:\n"+e.ToString();
+                File.WriteAllText(crashReportFileName, crashReport);
                 worldDatabase.Save();
                 foreach (KeyValuePair<long, PlayerData> player in playerDatas)
                 {
