@@ -5,11 +5,11 @@ using M = GrowaloneServerV1.NetMessage;
 
 namespace GrowaloneServerV1.Tests;
 
-/// <summary>One test a job of shared/JOBS.md, each through a real server process.</summary>
+/// <summary>One test for each of the server's jobs, each through a real server process.</summary>
 public class JobTests
 {
     [Fact]
-    public void J01_Start()
+    public void Start()
     {
         using var server = new ServerProcess();
         server.WaitFor("Version 1.10 beta build 3");
@@ -26,7 +26,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J02_HelloAndDiscovery()
+    public void HelloAndDiscovery()
     {
         using var server = new ServerProcess();
         using var c = server.Connect();
@@ -44,7 +44,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J03_GuestLogon()
+    public void GuestLogon()
     {
         using var server = new ServerProcess();
         using var c = server.Connect();
@@ -68,7 +68,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J06_EnterAndLeaveWorlds()
+    public void EnterAndLeaveWorlds()
     {
         using var server = new ServerProcess();
         using var a = server.Connect().LogonOk("ann");
@@ -111,7 +111,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J04_AccountRegistration()
+    public void AccountRegistration()
     {
         using var server = new ServerProcess();
         using (var c = server.Connect().LogonOk("reg"))
@@ -166,7 +166,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J05_AccountLogon()
+    public void AccountLogon()
     {
         using var server = new ServerProcess();
         server.CreateAccount("lou", "pw123");
@@ -209,7 +209,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J07_Building()
+    public void Building()
     {
         using var server = new ServerProcess();
         using var c = server.Connect().LogonOk("bill");
@@ -244,7 +244,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_Items()
+    public void Items()
     {
         using var server = new ServerProcess();
         using var c = server.Connect().LogonOk("ida");
@@ -269,7 +269,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J09_FarmingAndSplicing()
+    public void FarmingAndSplicing()
     {
         using var server = new ServerProcess();
         using var c = server.Connect().LogonOk("fay");
@@ -298,7 +298,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_LocksAndOwnership()
+    public void LocksAndOwnership()
     {
         using var server = new ServerProcess();
         server.CreateAccount("owner", "pw123");
@@ -361,7 +361,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_WrenchSignsAndDoors()
+    public void WrenchSignsAndDoors()
     {
         var dir = ServerProcess.NewWorkDir("growalone");
         var small = new World { Name = "SMALL", Width = 20, Height = 20, Map = new Block[20, 20, 5], Locked = new int[20, 20] };
@@ -437,7 +437,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_Switches()
+    public void Switches()
     {
         using var server = new ServerProcess();
         using var c = server.Connect().LogonOk("sam");
@@ -460,7 +460,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_WearablesAndTools()
+    public void WearablesAndTools()
     {
         using var server = new ServerProcess();
         using var c = server.Connect().LogonOk("wil");
@@ -491,7 +491,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_Shop()
+    public void Shop()
     {
         using var server = new ServerProcess();
         using var c = server.Connect().LogonOk("sue");
@@ -516,7 +516,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_ChatAndPlayerCommands()
+    public void ChatAndPlayerCommands()
     {
         using var server = new ServerProcess();
         using var a = server.Connect().LogonOk("amy");
@@ -553,7 +553,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_ModeratorAndAdminCommands()
+    public void ModeratorAndAdminCommands()
     {
         using var server = new ServerProcess();
         using var m = server.Connect().LogonOk("mod");
@@ -591,7 +591,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J17_MovingAndRespawning()
+    public void MovingAndRespawning()
     {
         using var server = new ServerProcess();
         using var a = server.Connect().LogonOk("ava");
@@ -612,7 +612,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J18_ConsoleAdministration()
+    public void ConsoleAdministration()
     {
         using var server = new ServerProcess();
         server.Type("banned");
@@ -652,7 +652,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J19_BansAtLogon()
+    public void BansAtLogon()
     {
         using var server = new ServerProcess();
         server.CreateAccount("rex", "pw123");
@@ -687,7 +687,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J20_Persistence()
+    public void Persistence()
     {
         string dir;
         using (var server = new ServerProcess())
@@ -740,7 +740,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J21_DataHandler()
+    public void DataHandler()
     {
         var world = World.Generate("DATA");
         world.Map[3, 4, 0].StringData[0] = "kept";
